@@ -72,7 +72,8 @@ namespace tests
         {
             var url = Session.Page("queued");
             var messages = new BlockingCollection<iemessage>();
-            var hostHandle = new BlockingCollection<IntPtr>();
+            // The owner, whose exit ends the host through its watchdog.
+            var owner = Process.Start("sleep", "60");
             var ui = new Thread(() =>
             {
                 var parent = new Receiver(messages);
@@ -80,9 +81,8 @@ namespace tests
                 host.Shown += (s, e) =>
                 {
                     Send(host.Handle, new iemessage { Command = iemessage.Op.Navigate, StrParam = url });
-                    Send(host.Handle, new iemessage { Command = iemessage.Op.SetOwnerPID, IntParam = Process.GetCurrentProcess().Id });
+                    Send(host.Handle, new iemessage { Command = iemessage.Op.SetOwnerPID, IntParam = owner.Id });
                     Send(host.Handle, new iemessage { Command = iemessage.Op.SetParent, LongParam = (long)parent.Handle });
-                    hostHandle.Add(host.Handle);
                 };
                 Application.Run(host);
             });
@@ -91,7 +91,8 @@ namespace tests
             Assert.True(messages.TryTake(out answer, 20000));
             Assert.Equal(iemessage.Op.AddressChanged, answer.Command);
             Assert.Equal(url, answer.StrParam);
-            Send(hostHandle.Take(), new iemessage { Command = iemessage.Op.JS_HostNotification, NotifyCode = iemessage.Notification.Die });
+            owner.Kill();
+            owner.WaitForExit();
             Assert.True(ui.Join(10000));
         }
 
