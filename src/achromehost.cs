@@ -179,6 +179,7 @@ namespace achromehost
                     // owner vapourised
                     break;
                 }
+                p.Dispose();
                 // Before SetParent arrives, only the owner process is checked; the heartbeat check
                 // starts from AttachParent.
                 if (m_ParentHwnd == IntPtr.Zero)
@@ -645,7 +646,7 @@ namespace achromehost
 
         public bool GetAuthCredentials(IWebBrowser browserControl, IBrowser browser, string originalUrl, bool isProxy, string host, int port, string realm, string scheme, IAuthCallback callback)
         {
-            return true;
+            return false;// cancel the request
         }
 
         public bool OnSelectClientCertificate(IWebBrowser browserControl, IBrowser browser, bool isProxy, string host, int port, X509Certificate2Collection certificates, ISelectClientCertificateCallback callback)
