@@ -43,7 +43,7 @@ namespace achromehost
                 bcolor = Color.Black;
             }
 
-            bool r = Cef.Initialize(settings);
+            Cef.Initialize(settings);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -59,8 +59,6 @@ namespace achromehost
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Exception exception = e.ExceptionObject as Exception;
-
             Application.Exit();
         }
 

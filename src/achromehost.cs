@@ -189,11 +189,10 @@ namespace achromehost
                 }
 
                 // have we been abandonned?
-                var nowTime = DateTime.Now;
                 // The heartbeat clock starts at AttachParent and is refreshed by each KeepAlive
                 // notification. With 30, a parent that stops sending ends the host within about 31
                 // seconds.
-                if ( (nowTime - m_LastKeepAlive).TotalSeconds > MaxKeepAliveTimeout)
+                if ((DateTime.Now - m_LastKeepAlive).TotalSeconds > MaxKeepAliveTimeout)
                 {
                     // heartbeats from owner not being received
                     break;
@@ -265,7 +264,7 @@ namespace achromehost
                     string normalisedString = "ERROR";
                     if (xml != null)
                     {
-                        normalisedString = xml.ToString();
+                        normalisedString = xml;
                     }
                     // Any result containing "ERROR" counts as a failed try, including page output
                     // that happens to contain that text.
@@ -284,7 +283,7 @@ namespace achromehost
                     // Empty results are not forwarded.
                     if (normalisedString.Length > 0)
                     {
-                        var msg = iemessage.HTMLNotify(xml.ToString());
+                        var msg = iemessage.HTMLNotify(xml);
                         SendMessageToParent(msg);
                     }
                 }
@@ -501,15 +500,13 @@ namespace achromehost
                     {
                         // The parent handle comes in LongParam and the background ARGB in
                         // IntParam.
-                        var h = (IntPtr)msg.LongParam;
-                        AttachParent(h, msg.IntParam);
+                        AttachParent((IntPtr)msg.LongParam, msg.IntParam);
                         break;
                     }
 
                 case iemessage.Op.SetOwnerPID:
                     {
-                        var pid = (int)msg.IntParam;
-                        AttachOwner(pid);
+                        AttachOwner(msg.IntParam);
                         break;
                     }
 
