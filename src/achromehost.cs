@@ -147,7 +147,7 @@ namespace achromehost
         // It also dispatches jsnotifications.
         private void WatchDog()
         {
-            decimal j = 0;
+            int passes = 0;
             Thread jsDispatchThread = null;
             while (true)
             {
@@ -198,9 +198,9 @@ namespace achromehost
                     break;
                 }
 
-                ++j;
+                ++passes;
                 // One pass takes about one second, so memory is collected about every 10 seconds.
-                if (j % 10 == 0)
+                if (passes % 10 == 0)
                 {
                     Program.FreeMemory();
                 }
